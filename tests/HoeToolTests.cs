@@ -88,21 +88,22 @@ namespace TerraHoe.Tests
         public void FlattenOnlyToggleSwitchesOncePerPress()
         {
             Host.Frame(KeyCode.Alpha1);
+            Host.Frame(KeyCode.E);
             Assert.Contains("[TopLeft] TerraHoe full terraforming: ON", Host.Frame(KeyCode.F8));
-            TerrainOp.Settings road = Host.Tool("mud_road");
-            Assert.Equal(new[] { true, false, false, false }, new[] { road.m_level, road.m_raise, road.m_smooth, road.m_paintCleared });
+            TerrainOp.Settings raise = Host.Tool("raise");
+            Assert.Equal(new[] { true, false, false, false }, new[] { raise.m_level, raise.m_raise, raise.m_smooth, raise.m_paintCleared });
             Assert.DoesNotContain("full terraforming", Host.Frame(KeyCode.F8));
 
             Host.Frame();
             Assert.Contains("[TopLeft] TerraHoe full terraforming: OFF", Host.Frame(KeyCode.F8));
-            Assert.Equal(new[] { true, false, true, true }, new[] { road.m_level, road.m_raise, road.m_smooth, road.m_paintCleared });
+            Assert.Equal(new[] { false, true, false, false }, new[] { raise.m_level, raise.m_raise, raise.m_smooth, raise.m_paintCleared });
 
             Set("General", "FullTerraformingEnabled", false);
             Host.Frame();
             string ignored = Host.Frame(KeyCode.F8);
             Assert.Contains("Full terraforming toggle ignored", ignored);
             Assert.DoesNotContain("[TopLeft]", ignored);
-            Assert.True(road.m_smooth);
+            Assert.True(raise.m_raise);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 // Stand-in for Unity's input and player loop: one RunFrame call is one frame, with the keys held and
 // the mouse-wheel delta of that frame.
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace UnityEngine
 {
@@ -73,8 +74,7 @@ namespace UnityEngine
             Input.SetFrame(held, wheel);
             foreach (MonoBehaviour behaviour in s_behaviours.ToArray())
             {
-                System.Reflection.MethodInfo update = behaviour.GetType().GetMethod("Update",
-                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                MethodInfo update = behaviour.GetType().GetMethod("Update", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 update?.Invoke(behaviour, null);
             }
         }
