@@ -16,12 +16,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -29,10 +27,7 @@ namespace BepInEx
     {
         public BepInProcess(string ProcessName)
         {
-            this.ProcessName = ProcessName;
         }
-
-        public string ProcessName { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
