@@ -252,6 +252,8 @@ namespace TerraHoe
         {
             if (!IsActive())
             {
+                // Switching the mod off puts the original radii and flags back on the tool.
+                RestoreActiveOperation();
                 return;
             }
 
