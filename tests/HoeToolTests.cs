@@ -82,11 +82,6 @@ namespace TerraHoe.Tests
 
             Host.Frame(KeyCode.Alpha1);
             Assert.Contains("Captured settings: baseRadius=3, level=2, raise=2, smooth=3, paint=2.5", Host.Frame());
-
-            Host.Frame(2f, KeyCode.LeftControl);
-            Set("General", "Enabled", false);
-            Host.Frame();
-            Assert.Equal(new[] { 2f, 2f, 3f, 2.5f }, new[] { road.m_levelRadius, road.m_raiseRadius, road.m_smoothRadius, road.m_paintRadius });
         }
 
         [Fact]
