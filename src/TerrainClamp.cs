@@ -5,12 +5,13 @@ using UnityEngine;
 namespace TerraHoe {
     internal static class TerrainClamp {
         internal static bool IsVanillaDeltaBounds(float min, float max) {
-            return Mathf.Abs(min + 8f) <= 0.001f && Mathf.Abs(max - 8f) <= 0.001f;
+            return Mathf.Abs(min + TerraHoePlugin.VanillaDeltaLimit) <= TerraHoePlugin.Epsilon
+                && Mathf.Abs(max - TerraHoePlugin.VanillaDeltaLimit) <= TerraHoePlugin.Epsilon;
         }
 
         internal static bool IsVanillaHeightBounds(float min, float max) {
             // Only the span is tested, so any 16-wide window counts as standard wherever it sits.
-            return Mathf.Abs((max - min) - 16f) <= 0.001f;
+            return Mathf.Abs((max - min) - TerraHoePlugin.VanillaHeightRange) <= TerraHoePlugin.Epsilon;
         }
 
         internal static float Delta(float value, float min, float max, bool wide, float low, float high) {
